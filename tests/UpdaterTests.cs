@@ -14,6 +14,7 @@ public class UpdaterTests {
     // A fresh LOCALAPPDATA for each test, as Windows gives each user their own.
     private readonly string local = Path.Combine(Path.GetTempPath(), "gestor-" + Guid.NewGuid().ToString("N"));
     private string Updates { get { return Path.Combine(local, "LancadorNotas", "Atualizacoes"); } }
+    private string ResultPath { get { return Path.Combine(Updates, "last-result.json"); } }
 
     internal static Process Start(string exe, string localAppData, params string[] args) {
         ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false };
@@ -33,7 +34,7 @@ public class UpdaterTests {
     }
 
     private Dictionary<string, object> Result() {
-        return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Updates, "last-result.json")));
+        return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(ResultPath));
     }
 
     // A job that ReadJob accepts; the stand-in Gestor serves as installer and as application.
@@ -101,9 +102,8 @@ public class UpdaterTests {
         using (Process install = Start("GestorTurmas.exe", local, "/DIR=" + job["application_dir"])) install.WaitForExit();
         using (Process ended = Start("GestorTurmas.exe", local, "--fim")) { ended.WaitForExit(); job["parent_pid"] = ended.Id; }
         File.WriteAllText(Path.Combine(local, "LancadorNotas", "historico.sqlite3"), "turmas");
-        string result = Path.Combine(Updates, "last-result.json");
         using (Process updater = Start("GestorTurmas.AutoUpdate.exe", local, "--job", Protect(job, "jobs"))) {
-            for (int i = 0; i < 900 && !File.Exists(result) && !updater.HasExited; i++) Thread.Sleep(100);
+            for (int i = 0; i < 900 && !File.Exists(ResultPath) && !updater.HasExited; i++) Thread.Sleep(100);
             if (!updater.HasExited) updater.Kill();
         }
         Dictionary<string, object> receipt = Result();
