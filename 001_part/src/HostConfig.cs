@@ -49,9 +49,9 @@ internal sealed class HostConfig {
             throw new InvalidDataException("Endereço local inválido.");
         if (string.IsNullOrWhiteSpace(title) || title.Length > 100 || title.IndexOfAny(new char[] { '\r', '\n', '\0' }) >= 0)
             throw new InvalidDataException("Título inválido.");
-        // UNC paths starting with two backslashes are refused before normalising, so the data
-        // folder stays on a rooted local path.
-        if (string.IsNullOrWhiteSpace(userDataFolder) || userDataFolder.StartsWith(@"\\") || !Path.IsPathRooted(userDataFolder))
+        // UNC paths starting with two slashes or backslashes, in any mix, are refused before
+        // normalising, so the data folder stays on a rooted local path.
+        if (string.IsNullOrWhiteSpace(userDataFolder) || userDataFolder.Replace('/', '\\').StartsWith(@"\\") || !Path.IsPathRooted(userDataFolder))
             throw new InvalidDataException("Pasta local inválida.");
         userDataFolder = Path.GetFullPath(userDataFolder);
         // The regex anchors \A and \z reject a trailing newline that $ would still accept.
