@@ -9,13 +9,13 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class UpdateProgressWindow : Form {
     internal static readonly string[] Phases = { "validating", "waiting", "installing", "verifying", "reopening" };
-    private static readonly string[] Names = { "Conferir o pacote", "Fechar o Gestor com segurança", "Instalar a nova versão", "Conferir a instalação", "Reabrir o Gestor" };
+    private static readonly string[] StepNames = { "Conferir o pacote", "Fechar o Gestor com segurança", "Instalar a nova versão", "Conferir a instalação", "Reabrir o Gestor" };
     private readonly Label title = new Label();
     private readonly Label versionLabel = new Label();
     private readonly Label stageLabel = new Label();
     private readonly Label detail = new Label();
     private readonly Label note = new Label();
-    private readonly Label[] steps = new Label[5];
+    private readonly Label[] steps = new Label[Phases.Length];
     private readonly ProgressBar progress = new ProgressBar();
     private readonly Button close = new Button();
     private readonly Button reopen = new Button();
@@ -102,9 +102,7 @@ internal sealed class UpdateProgressWindow : Form {
         if (phaseIndex < 0 && phase != "complete") throw new ArgumentException("unknown_stage");
         title.Text = phase == "complete" ? "Gestor atualizado" : "Atualizando o Gestor";
         versionLabel.Text = string.IsNullOrEmpty(version) ? "Preparando uma atualização segura." : "Versão " + version + " · seus dados permanecem neste computador";
-        // This local array shadows the steps field, so the stage labels further down must be
-        // reached through this.steps.
-        string[] steps = { "Conferindo o pacote", "Aguardando o fechamento do Gestor", "Instalando a nova versão", "Conferindo o resultado", "Reabrindo o Gestor" };
+        string[] stageTitles = { "Conferindo o pacote", "Aguardando o fechamento do Gestor", "Instalando a nova versão", "Conferindo o resultado", "Reabrindo o Gestor" };
         string[] details = {
             "Estamos verificando os arquivos recebidos e o backup preparado antes da atualização.",
             "Conclua o trabalho em outras janelas do Gestor e feche-as. Aguardaremos até 5 minutos, sem fechar nada à força.",
@@ -113,24 +111,24 @@ internal sealed class UpdateProgressWindow : Form {
             "A instalação foi conferida. Aguarde a janela do Gestor aparecer."
         };
         stageLabel.ForeColor = accent;
-        stageLabel.Text = phase == "complete" ? "Tudo pronto" : steps[phaseIndex];
+        stageLabel.Text = phase == "complete" ? "Tudo pronto" : stageTitles[phaseIndex];
         detail.Text = phase == "complete" ? "Os arquivos foram conferidos e a janela do Gestor já está aberta." : details[phaseIndex];
-        for (int index = 0; index < this.steps.Length; index++) {
+        for (int index = 0; index < steps.Length; index++) {
             // For "complete" the index is -1, so every step is marked done and none is current.
             // Example: for "installing" (index 2), steps 1 and 2 show a check mark, step 3 is bold
             // with "›", and steps 4 and 5 show their numbers.
             bool done = phase == "complete" || index < phaseIndex;
             bool current = index == phaseIndex && phase != "complete";
-            this.steps[index].Text = (done ? "✓  " : (current ? "›  " : (index + 1) + "  ")) + Names[index];
-            this.steps[index].ForeColor = done || current ? accent : muted;
+            steps[index].Text = (done ? "✓  " : (current ? "›  " : (index + 1) + "  ")) + StepNames[index];
+            steps[index].ForeColor = done || current ? accent : muted;
             // A new Font is created on every call for each step label, so SetStage can be called
             // repeatedly without any style from an earlier stage being kept.
-            this.steps[index].Font = new Font("Segoe UI", 10F, current ? FontStyle.Bold : FontStyle.Regular);
+            steps[index].Font = new Font("Segoe UI", 10F, current ? FontStyle.Bold : FontStyle.Regular);
         }
         progress.Style = phase == "complete" ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee;
         // Value is only set once the style is Continuous; a Marquee bar does not show Value.
         if (phase == "complete") progress.Value = 100;
-        progress.AccessibleName = phase == "complete" ? "Atualização concluída" : "Etapa " + (phaseIndex + 1) + " de 5; duração variável";
+        progress.AccessibleName = phase == "complete" ? "Atualização concluída" : "Etapa " + (phaseIndex + 1) + " de " + Phases.Length + "; duração variável";
         note.Text = preview ? "DEMONSTRAÇÃO VISUAL · nenhum programa será instalado." : (phase == "complete" ? "Você já pode continuar seu trabalho." : "O progresso acompanha etapas reais. O Gestor reabrirá automaticamente.");
     }
 
