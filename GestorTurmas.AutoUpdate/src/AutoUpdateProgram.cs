@@ -114,10 +114,10 @@ internal static class AutoUpdateProgram {
         var paths = new List<string> { Path.Combine(local, "historico.sqlite3"), Path.Combine(local, "gestor-turmas.sqlite3") };
         string profiles = Path.Combine(local, "Perfis");
         if (Directory.Exists(profiles)) foreach (string dir in Directory.GetDirectories(profiles)) paths.Add(Path.Combine(dir, "gestor-turmas.sqlite3"));
-        Dictionary<string, string> ordinary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // The -wal and -shm companions are hashed too, since SQLite keeps unmerged changes there.
-        foreach (string path in paths) foreach (string suffix in new string[] { "", "-wal", "-shm" }) if (File.Exists(path + suffix)) ordinary.Add(path + suffix, Hash(path + suffix));
-        return ordinary;
+        foreach (string path in paths) foreach (string suffix in new string[] { "", "-wal", "-shm" }) if (File.Exists(path + suffix)) hashes.Add(path + suffix, Hash(path + suffix));
+        return hashes;
     }
     private static bool ExpectedProcess(string candidate, string executable) {
         string native = Path.Combine(Path.GetDirectoryName(executable), "_internal", "platform_host", "GestorTurmas.NativeHost.exe");
@@ -182,7 +182,6 @@ internal static class AutoUpdateProgram {
         restartHash = Hash(restart);
         restartParent = Convert.ToInt32(job["parent_pid"]);
         string installer = Full(Text(job, "installer"));
-        int parent = Convert.ToInt32(job["parent_pid"]);
         string identity;
         // The mutex name comes from the lowercased install folder, so updaters for the same folder
         // exclude each other regardless of case.
@@ -200,7 +199,7 @@ internal static class AutoUpdateProgram {
                 report("waiting", expected);
                 lastStage = "waiting";
                 DateTime waitUntil = DateTime.UtcNow.AddMinutes(5);
-                while (ApplicationRunning(restart, parent)) {
+                while (ApplicationRunning(restart, restartParent)) {
                     if (DateTime.UtcNow >= waitUntil) { Receipt(false, expected, "waiting", "application_still_open"); return 3; }
                     Thread.Sleep(250);
                 }
