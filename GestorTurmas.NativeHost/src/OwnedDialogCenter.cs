@@ -56,7 +56,7 @@ internal sealed class OwnedDialogCenter : IDisposable {
         // controls.
         if (objectId != 0 || childId != 0 || owner.IsDisposed) return;
         StringBuilder name = new StringBuilder(64);
-        GetClassName(window, name, 64);
+        GetClassName(window, name, name.Capacity);
         // "#32770" is the system dialog window class.
         if (name.ToString() != "#32770") return;
         Position(window);
